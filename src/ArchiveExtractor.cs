@@ -1,0 +1,374 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// Packs a directory tree into one archive file and unpacks it again. The buffer, writer, reader
+/// and filter fields hold per-call state, so one instance must not run two operations at once.
+/// </summary>
+internal sealed class ArchiveExtractor
+{
+    private byte[] buffer;
+    private ArchiveWriter segmentWriter;
+    private ArchiveReader segmentReader;
+    private string segmentListKey;
+    private string destinationDirectory;
+    private string currentFilePath;
+    private PathFilter restrictFilter;
+    private PathFilter excludeFilter;
+    private OverwriteMode writableFile;
+    private OverwriteConfirmation confirmToWrite;
+    private bool preserveTimestamps;
+    private bool restrictWrites;
+    private ExtractionEvents tracker;
+    private ExtractOptions options;
+
+    public ArchiveExtractor()
+    {
+        this.tracker = null;
+    }
+
+    public ArchiveExtractor(ExtractionEvents tracker)
+    {
+        this.tracker = tracker;
+    }
+
+    /// <summary>
+    /// When true, packing also records directory entries, and unpacking creates folders for
+    /// directory entries as well as for files.
+    /// </summary>
+    public bool GetReportEntries()
+    {
+        return this.restrictWrites;
+    }
+
+    public void SetReportEntries(bool limitWrites)
+    {
+        this.restrictWrites = limitWrites;
+    }
+  
+    /// <summary>
+    /// Each file becomes an entry header followed by its bytes. Entry names pass through the
+    /// options built here from sourceDirectory. Any options set earlier are replaced.
+    /// </summary>
+    public void CreateArchive(string bundleFilePath, string sourceDirectory, bool recursive, string fileFilter,
+        string directoryFilter)
+    {
+        this.SetOptions(new ExtractOptions(true, sourceDirectory));
+        this.currentFilePath = sourceDirectory;
+        this.segmentWriter = new ArchiveWriter(File.Create(bundleFilePath));
+
+        try
+        {
+            Unpacker restrictedStream = new Unpacker(fileFilter, directoryFilter);
+            restrictedStream.FileFound += new ExtractEventHandler(this.OnFileFound);
+
+            // Directory entries are recorded only if they were enabled before this call. The
+            // handler checks the flag again each time it fires.
+            if (this.GetReportEntries())
+            {
+                restrictedStream.DirectoryFound += new ItemEventHandler(delegate(object sender, ProgressEventArgs e)
+                {
+                    // Only the not-yet-completed notification adds an entry, so each directory is
+                    // recorded once.
+                    if (!e.IsCompleted() && this.restrictWrites)
+                    {
+                        if (this.tracker != null)
+                        {
+                            this.tracker.RaiseProgress(e.getPath(), e.IsCompleted());
+                        }
+
+                        // The source root itself gets no entry. The comparison is an exact,
+                        // case-sensitive string match.
+                        if (e.getPath() != this.currentFilePath)
+                        {
+                            string path = this.options.parseDirectory(e.getPath());
+                            ArchiveEntry fileInformation = new ArchiveEntry(path);
+
+                            this.segmentWriter.AddSegment(fileInformation);
+                        }
+                    }
+                });
+            }
+
+            restrictedStream.Export(sourceDirectory, recursive);
+        }
+        finally
+        {
+            // Runs even if the walk throws, so the archive is always closed.
+            this.segmentWriter.Close();
+        }
+
+        return;
+    }
+    public void CreateArchive(string bundleFilePath, string sourceDirectory, bool recursive, string fileFilter)
+    {
+        this.CreateArchive(bundleFilePath, sourceDirectory, recursive, fileFilter, null);
+    }
+
+    /// <summary>
+    /// Overwrites existing files without asking and applies no directory filter.
+    /// </summary>
+    public void ExtractArchive(string bundleFilePath, string destinationDirectory, string fileFilter)
+    {
+        this.ExtractArchive(bundleFilePath, destinationDirectory, OverwriteMode.Always, null, fileFilter, null);
+    }
+
+    public void ExtractArchive(string bundleFilePath, string destinationDirectory, OverwriteMode overwriteMode,
+        OverwriteConfirmation confirmToWrite, string fileFilter, string directoryFilter)
+    {
+        // Prompt mode cannot ask without a callback, so it is rejected before any file is opened.
+        if (overwriteMode == OverwriteMode.Prompt && confirmToWrite == null)
+        {
+            throw new ArgumentNullException(ResourceStrings.GetString(-1181007930));
+        }
+        this.writableFile = overwriteMode;
+        this.confirmToWrite = confirmToWrite;
+        this.destinationDirectory = destinationDirectory;
+        this.restrictFilter = new PathFilter(fileFilter);
+        this.excludeFilter = new PathFilter(directoryFilter);
+
+        this.segmentReader = new ArchiveReader(File.OpenRead(bundleFilePath));
+
+        try
+        {
+            if (segmentListKey != null)
+                this.segmentReader.RestoreContents(this.segmentListKey);
+
+            ArchiveEntry fileInformation;
+            // A null entry marks the end of the archive.
+            while ((fileInformation = this.segmentReader.RestoreSegmentList()) != null)
+            {
+                // The directory filter sees only the folder part of the entry path. The file
+                // filter sees the full path. Both must allow the entry.
+                if (this.excludeFilter.AllowPath(Path.GetDirectoryName(fileInformation.getPath())) &&
+                    this.restrictFilter.AllowPath(fileInformation.getPath()))
+                {
+                    this.exportFileInformation(fileInformation);
+                }
+            }
+        }
+        finally
+        {
+            this.segmentReader.Close();
+        }
+
+        return;
+    }
+
+    /// <summary>
+    /// The header must go to the writer before the file data, because the data is taken to belong
+    /// to the most recent header.
+    /// </summary>
+    private void OnFileFound(object sender, EntryEventArgs e)
+    {
+        if (this.tracker != null)
+            this.tracker.RaiseEntryStarting(e.getPath());
+
+        string path = this.options.parse(e.getPath());
+        ArchiveEntry fileInformation = new ArchiveEntry(path);
+
+        this.segmentWriter.AddSegment(fileInformation);
+
+        this.ReadWriteFile(e.getPath());
+    }
+
+    /// <summary>
+    /// The 4096-byte buffer is allocated once and then shared by packing and unpacking.
+    /// </summary>
+    private void ReadWriteFile(string readLocationPath)
+    {
+        if (this.buffer == null)
+        {
+            this.buffer = new byte[0x1000]; //4096
+        }
+
+        FileStream readStream = File.OpenRead(readLocationPath);
+        try
+        {
+            int bytesRead;
+            do
+            {
+                // The loop ends when Read returns 0. That last pass writes zero bytes.
+                bytesRead = readStream.Read(this.buffer, 0x000, this.buffer.Length);
+                this.segmentWriter.Write(this.buffer, 0x000, bytesRead);
+            } while (bytesRead > 0);
+        }
+        finally
+        {
+            readStream.Close();
+        }
+    }
+
+    /// <summary>
+    /// Only Prompt mode consults the callback, and only when the target already exists. New files
+    /// are always written.
+    /// </summary>
+    private void openFile(ArchiveEntry writableElement, string writePath)
+    {
+        bool isWritable = true;
+
+        if (this.writableFile == OverwriteMode.Prompt)
+        {
+            if (this.confirmToWrite != null && File.Exists(writePath))
+            {
+                isWritable = this.confirmToWrite.Invoke(writePath);
+            }
+        }
+
+        if (isWritable)
+        {
+            if (this.tracker != null)
+                this.tracker.RaiseEntryStarting(writableElement.getPath());
+
+            FileStream writeStream = File.Create(writePath);
+
+            try
+            {
+                if (this.buffer == null)
+                {
+                    this.buffer = new byte[0x0001000]; //4096
+                }
+                int bytesRead;
+                do
+                {
+                    // Copies the reader's data for the current entry until it returns 0.
+                    bytesRead = this.segmentReader.Read(this.buffer, 0x000, this.buffer.Length);
+                    writeStream.Write(this.buffer, 0x000, bytesRead);
+                } while (bytesRead > 0);
+            }
+            finally
+            {
+                writeStream.Close();
+            }
+
+            // Applied after the stream is closed, because closing after a write would update the
+            // timestamp again.
+            if (this.preserveTimestamps)
+            {
+                File.SetLastWriteTime(writePath, writableElement.getLastWriteTime());
+            }
+        }
+
+    }
+
+    /// <summary>
+    /// Appending the separator before the prefix test keeps a sibling such as "C:\out2" from
+    /// matching the root "C:\out". Paths compare case-insensitively when the separator is a
+    /// backslash, and case-sensitively otherwise.
+    /// </summary>
+    private bool isInsideDestination(string fullPath)
+    {
+        string root = Path.GetFullPath(string.IsNullOrEmpty(this.destinationDirectory)
+            ? Directory.GetCurrentDirectory()
+            : this.destinationDirectory);
+        StringComparison comparison = Path.DirectorySeparatorChar == '\\'
+            ? StringComparison.OrdinalIgnoreCase
+            : StringComparison.Ordinal;
+        string trimmedRoot = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (string.Equals(fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), trimmedRoot, comparison))
+        {
+            return true;
+        }
+        return fullPath.StartsWith(trimmedRoot + Path.DirectorySeparatorChar, comparison);
+    }
+
+    private bool isValidPath(string path)
+    {
+        return path != null && path.Length > 0 && path.IndexOfAny(Path.InvalidPathChars) < 0;
+    }
+
+    /// <summary>
+    /// Entries with invalid characters, empty relative paths, or targets resolving outside the
+    /// destination are skipped without an error.
+    /// </summary>
+    private void exportFileInformation(ArchiveEntry fileInformation)
+    {
+        bool restorePath = this.isValidPath(fileInformation.getPath());
+
+        string destinationDirectory = null;
+        string destinationPath = null;
+
+        if (restorePath)
+        {
+            string formattedString;
+            string formattedRelativePath;
+
+            // The root is removed so absolute names land under the destination. For example,
+            // "C:\a\b.txt" becomes "a\b.txt".
+            if (Path.IsPathRooted(fileInformation.getPath()))
+            {
+                formattedString = Path.GetPathRoot(fileInformation.getPath());
+                formattedString = fileInformation.getPath().Substring(formattedString.Length);
+                formattedRelativePath = Path.Combine(Path.GetDirectoryName(formattedString), Path.GetFileName(fileInformation.getPath()));
+            }
+            else
+            {
+                formattedRelativePath = fileInformation.getPath();
+            }
+
+            destinationPath = Path.Combine(this.destinationDirectory, formattedRelativePath);
+            // The path is resolved before the containment check, so ".." segments are judged by
+            // where they actually point.
+            string fullDestinationPath = Path.GetFullPath(destinationPath);
+            destinationDirectory = Path.GetDirectoryName(fullDestinationPath);
+
+            restorePath = restorePath && formattedRelativePath.Length > 0 &&
+                          this.isInsideDestination(fullDestinationPath);
+        }
+
+        if (restorePath && !Directory.Exists(destinationDirectory))
+        {
+            // A folder for a bare directory entry is created only when directory entries are
+            // enabled.
+            if (!fileInformation.isDirectory() || this.GetReportEntries())
+            {
+                try
+                {
+                    Directory.CreateDirectory(destinationDirectory);
+                }
+                catch
+                {
+                    // A folder that cannot be created skips this entry instead of aborting the
+                    // whole extraction.
+                    restorePath = false;
+                }
+            }
+        }
+
+        if (restorePath && fileInformation.isFile())
+        {
+            this.openFile(fileInformation, destinationPath);
+        }
+
+        return;
+    }
+
+    public ExtractOptions GetOptions()
+    {
+        return this.options;
+    }
+
+    /// <summary>
+    /// Null is replaced by default options, so the field is never null after this call.
+    /// </summary>
+    public void SetOptions(ExtractOptions writablePathProvider)
+    {
+        if (writablePathProvider == null)
+        {
+            this.options = new ExtractOptions();
+        }
+        else
+        {
+            this.options = writablePathProvider;
+        }
+    }
+
+    public enum OverwriteMode
+    {
+        Prompt,
+        Never,
+        Always
+    }
+
+    public delegate bool OverwriteConfirmation(string destinationFilePath);
+}
