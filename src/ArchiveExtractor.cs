@@ -200,8 +200,8 @@ internal sealed class ArchiveExtractor
     }
 
     /// <summary>
-    /// Only Prompt mode consults the callback, and only when the target already exists. New files
-    /// are always written.
+    /// Only Prompt mode consults the callback, and only when the target already exists. Never mode
+    /// leaves an existing target alone. New files are always written.
     /// </summary>
     private void openFile(ArchiveEntry writableElement, string writePath)
     {
@@ -213,6 +213,10 @@ internal sealed class ArchiveExtractor
             {
                 isWritable = this.confirmToWrite.Invoke(writePath);
             }
+        }
+        else if (this.writableFile == OverwriteMode.Never)
+        {
+            isWritable = !File.Exists(writePath);
         }
 
         if (isWritable)

@@ -40,11 +40,11 @@ internal sealed class DeflateTables
 	public static readonly int FixedDistanceBits;
 }
 
-internal delegate void ItemEventHandler(object sender, ItemEventArgs e);
+internal delegate void ItemEventHandler(object sender, ProgressEventArgs e);
 
-internal delegate void EntryEventHandler(object sender, ProgressEventArgs e);
+internal delegate void EntryEventHandler(object sender, ErrorEventArgs e);
 
-internal delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
+internal delegate void ProgressEventHandler(object sender, ErrorEventArgs e);
 
 internal class HuffmanTables
 {
@@ -70,6 +70,10 @@ internal interface IChecksum
 	void Update(byte[] buffer, int offset, int count);
 }
 
+internal sealed class ArchiveFile
+{
+}
+
 internal delegate void FileEntryCallback(ArchiveFile archive, ArchiveEntry entry, string name);
 
 internal enum CompressionMethod
@@ -87,4 +91,4 @@ internal interface IStringCodec
 	string Decode(string value);
 }
 
-internal delegate void ExtractEventHandler(object sender, ExtractEventArgs e);
+internal delegate void ExtractEventHandler(object sender, EntryEventArgs e);

@@ -1,0 +1,55 @@
+using System.IO;
+
+/// <summary>
+/// Walks a directory tree. Each directory is reported before its content and again, completed,
+/// after it; each file that the file filter allows is reported in between.
+/// </summary>
+internal sealed class Unpacker
+{
+    private PathFilter fileFilter;
+    private PathFilter directoryFilter;
+
+    public event ExtractEventHandler FileFound;
+    public event ItemEventHandler DirectoryFound;
+
+    public Unpacker(string fileFilter, string directoryFilter)
+    {
+        this.fileFilter = new PathFilter(fileFilter);
+        this.directoryFilter = new PathFilter(directoryFilter);
+    }
+
+    /// <summary>
+    /// Subdirectories are entered only when recursive, and only those that the directory filter
+    /// allows.
+    /// </summary>
+    public void Export(string directory, bool recursive)
+    {
+        this.OnDirectoryFound(directory, false);
+        foreach (string file in Directory.GetFiles(directory))
+        {
+            if (this.FileFound != null && this.fileFilter.AllowPath(file))
+            {
+                this.FileFound.Invoke(this, new EntryEventArgs(file));
+            }
+        }
+        if (recursive)
+        {
+            foreach (string subdirectory in Directory.GetDirectories(directory))
+            {
+                if (this.directoryFilter.AllowPath(subdirectory))
+                {
+                    this.Export(subdirectory, true);
+                }
+            }
+        }
+        this.OnDirectoryFound(directory, true);
+    }
+
+    private void OnDirectoryFound(string directory, bool isCompleted)
+    {
+        if (this.DirectoryFound != null)
+        {
+            this.DirectoryFound.Invoke(this, new ProgressEventArgs(directory, isCompleted));
+        }
+    }
+}
