@@ -30,6 +30,7 @@ namespace Dorvara.Plugins.Authorizer
 	using System.Threading;
 	using Dorvara.Licensing;
 	using Dorvara.Licensing.ClientDialog;
+	using ArchiveException = ICSharpCode.SharpZipLib.Zip.ZipException;
 
 	public static class Authorizer
 	{
@@ -49,7 +50,7 @@ namespace Dorvara.Plugins.Authorizer
 
 		static Authorizer()
 		{
-			if (Platform.Current() == Platform.PlatformKind.WindowsStandalone)
+			if (Platform.GetPlatform() == Platform.PlatformKind.Windows)
 				System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 		}
 
@@ -95,7 +96,7 @@ namespace Dorvara.Plugins.Authorizer
 			var result = userRoleTokenRegex.Match(fileText);
 			if (!result.Success) { return string.Empty; }
 
-			return result.Groups[1].Value;
+			return result.Groups[0].Value;
 		}
 
 		/// <summary>
@@ -161,7 +162,7 @@ namespace Dorvara.Plugins.Authorizer
 				if (canDownloadAndStartServer && File.Exists(LocalInstallerApplicationPath()))
 				{
 					canDownloadAndStartServer = false;
-					var errorMessage = Platform.StartProcess(LocalInstallerApplicationPath(), "-install -silent -stop_at_first_error 1", true, true);
+					var errorMessage = Platform.RunProcess(LocalInstallerApplicationPath(), "-install -silent -stop_at_first_error 1", true, true);
 					Log("Finished install attempt with error message: {0}", errorMessage ?? ResourceStrings.GetString(-1181018868));
 					if (errorMessage == null) { Thread.Sleep(3000); } // Wait to give the server time to initialize
 					continue;
@@ -334,7 +335,7 @@ namespace Dorvara.Plugins.Authorizer
 		static bool ShowLicenseDialog(ref Parameters parameters)
 		{
 			parameters.userRoleToken = GetUserRoleToken();
-			parameters.hardwareId = Platform.HardwareId();
+			parameters.hardwareId = Platform.ComputeMachineId();
 			parameters.workstationName = Environment.MachineName;
 			parameters.workstationPlatform = Environment.OSVersion.ToString();
 			parameters.getUnassignedLicenseCount = GetUnassignedLicenseCount;
@@ -361,7 +362,7 @@ namespace Dorvara.Plugins.Authorizer
 				return false;
 
 			logger(MessageType.Information, "Sending stop command to license server...");
-			return Platform.StartProcess(localInstallerApp, "-stop", true, true) == null;
+			return Platform.RunProcess(localInstallerApp, "-stop", true, true) == null;
 		}
 
 		public static bool TryUninstallLicenseServer(LogMessage logger, ref string errorMessage)
@@ -376,7 +377,7 @@ namespace Dorvara.Plugins.Authorizer
 			if (TryDeleteFile(localInstallerApp))
 				return true;
 
-			var error = Platform.StartProcess(localInstallerApp, ResourceStrings.GetString(-1181019996), true, true);
+			var error = Platform.RunProcess(localInstallerApp, ResourceStrings.GetString(-1181019996), true, true);
 			if (error == null || error == "-1")
 			{
 				return TryDeleteFile(localInstallerApp);
@@ -385,7 +386,7 @@ namespace Dorvara.Plugins.Authorizer
 			const string uninstaller = executable;
 			var commandLine = String.Format("/S");
 
-			var resultString = Platform.StartProcess(uninstaller, commandLine, true, true);
+			var resultString = Platform.RunProcess(uninstaller, commandLine, true, true);
 			if (resultString == null)
 				return TryDeleteFile(localInstallerApp);
 
@@ -433,7 +434,7 @@ namespace Dorvara.Plugins.Authorizer
 						try
 						{
 							var zip = new ArchiveExtractor();
-							zip.ExtractAll(zipFileName, downloadDirectory, null);
+							zip.ExtractArchive(zipFileName, downloadDirectory, null);
 						}
 						catch (ArchiveException)
 						{
@@ -452,7 +453,7 @@ namespace Dorvara.Plugins.Authorizer
 
 					logger(MessageType.Information, "Running installer...");
 
-					var error = Platform.StartProcess(Path.Combine(downloadDirectory, licenseServerExecutableName), @" /SILENT /SUPPRESSMSGBOXES /LOG /VERYSILENT /NORESTART", true, true);
+					var error = Platform.RunProcess(Path.Combine(downloadDirectory, licenseServerExecutableName), @" /SILENT /SUPPRESSMSGBOXES /LOG /VERYSILENT /NORESTART", true, true);
 					if (error != null)
 					{
 						logger(MessageType.Error, error);

@@ -11,6 +11,24 @@ namespace Dorvara.Licensing.ClientDialog
 	public delegate ClientStatus GetUnassignedLicenseCount(string userRoleToken, LogMessage logger, out int result);
 
 	public delegate bool LicenseThisComputer(LogMessage logger, string userRoleToken, string hardwareId, int licenseCount);
+
+	/// <summary>
+	/// What the licence dialog is given and gives back; a native dialog fills licenseServerAddressOut.
+	/// </summary>
+	public struct Parameters
+	{
+		public string licenseServerAddress;
+		public System.IntPtr licenseServerAddressOut;
+		public string userRoleToken;
+		public string hardwareId;
+		public string workstationName;
+		public string workstationPlatform;
+		public GetUnassignedLicenseCount getUnassignedLicenseCount;
+		public GetAssignedLicenseToThisComputerCount getAssignedLicenseToThisComputerCount;
+		public LicenseThisComputer licenseThisComputer;
+		public string assignAndDownloadLicenseServerUrl;
+		public int licenseCount;
+	}
 }
 
 namespace Dorvara.Web.Applications.Dorvara
