@@ -310,7 +310,7 @@ internal sealed class ArchiveExtractor
                 formattedRelativePath = fileInformation.getPath();
             }
 
-            destinationPath = Path.Combine(this.destinationDirectory, formattedRelativePath);
+            destinationPath = Path.Combine(this.destinationDirectory ?? string.Empty, formattedRelativePath);
             // The path is resolved before the containment check, so ".." segments are judged by
             // where they actually point.
             string fullDestinationPath = Path.GetFullPath(destinationPath);
