@@ -30,8 +30,8 @@ internal static class Platform
         }
         else
         {
-            // Output that matches neither known value counts as generic Unix.
-            string value = Platform.RunCommand(ResourceStrings.GetString(-1181018106), string.Empty).Trim();
+            // Output that matches neither known value, or no output at all, counts as generic Unix.
+            string value = (Platform.RunCommand(ResourceStrings.GetString(-1181018106), string.Empty) ?? string.Empty).Trim();
             if (value == ResourceStrings.GetString(-1181018102))
             {
                 Platform.platformKind = PlatformKind.MacOS;
@@ -173,10 +173,11 @@ internal static class Platform
     {
         // The 64-bit view avoids registry redirection in a 32-bit process. The method returns null
         // when the key is missing.
-        RegistryKey registryKey = RegistryKey
-            .OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-            .OpenSubKey(ResourceStrings.GetString(-1181017502));
-        return (string)((registryKey != null) ? registryKey.GetValue(ResourceStrings.GetString(-1181017539)) : null);
+        using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+        using (RegistryKey registryKey = baseKey.OpenSubKey(ResourceStrings.GetString(-1181017502)))
+        {
+            return (string)((registryKey != null) ? registryKey.GetValue(ResourceStrings.GetString(-1181017539)) : null);
+        }
     }
 
     public static string ComputeMachineId()
@@ -193,17 +194,19 @@ internal static class Platform
             }
             // Keying by the primary identifier ties the result to that value too. A SHA-1 hash is
             // 20 bytes, so the output length depends only on the per-byte format.
-            HMACSHA1 hmac = new HMACSHA1
+            using (HMACSHA1 hmac = new HMACSHA1
             {
                 Key = Encoding.ASCII.GetBytes(Platform.GetPrimaryIdentifier())
-            };
-            hmac.ComputeHash(Encoding.ASCII.GetBytes(windowsMachineGuid));
-            StringBuilder builder = new StringBuilder();
-            foreach (byte hashByte in hmac.Hash)
+            })
             {
-                builder.Append(hashByte.ToString(ResourceStrings.GetString(-1181017555)));
+                hmac.ComputeHash(Encoding.ASCII.GetBytes(windowsMachineGuid));
+                StringBuilder builder = new StringBuilder();
+                foreach (byte hashByte in hmac.Hash)
+                {
+                    builder.Append(hashByte.ToString(ResourceStrings.GetString(-1181017555)));
+                }
+                return builder.ToString();
             }
-            return builder.ToString();
         }
         // Outside Windows the raw value is returned unhashed, or null when it cannot be read.
         switch (Platform.GetPlatform())
@@ -369,24 +372,26 @@ internal static class Platform
         processStartInfo.UseShellExecute = false;
         // The exit code stays int.MinValue if the process never starts or does not finish in time.
         exitCode = -2147483648;
-        Process process = Process.Start(processStartInfo);
-        if (process == null)
+        using (Process process = Process.Start(processStartInfo))
         {
+            if (process == null)
+            {
+                return null;
+            }
+            // A process still running after 3 seconds yields null, and it is not waited for any
+            // further.
+            if (!process.WaitForExit(3000))
+            {
+                return null;
+            }
+            exitCode = process.ExitCode;
+            // Any output on standard error yields null, even when the exit code is 0.
+            if (process.StandardError.ReadToEnd().Length <= 0)
+            {
+                return process.StandardOutput.ReadToEnd();
+            }
             return null;
         }
-        // A process still running after 3 seconds yields null, and it is not waited for any
-        // further.
-        if (!process.WaitForExit(3000))
-        {
-            return null;
-        }
-        exitCode = process.ExitCode;
-        // Any output on standard error yields null, even when the exit code is 0.
-        if (process.StandardError.ReadToEnd().Length <= 0)
-        {
-            return process.StandardOutput.ReadToEnd();
-        }
-        return null;
     }
     internal static string ExtractTagAttribute(string xml, string valueName)
     {
