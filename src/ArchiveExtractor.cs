@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Zip;
 
 /// <summary>
 /// Packs a directory tree into one archive file and unpacks it again. The buffer, writer, reader
@@ -8,19 +10,19 @@ using System.IO;
 internal sealed class ArchiveExtractor
 {
     private byte[] buffer;
-    private ArchiveWriter segmentWriter;
-    private ArchiveReader segmentReader;
+    private ZipOutputStream segmentWriter;
+    private ZipInputStream segmentReader;
     private string segmentListKey;
     private string destinationDirectory;
     private string currentFilePath;
-    private PathFilter restrictFilter;
-    private PathFilter excludeFilter;
+    private NameFilter restrictFilter;
+    private NameFilter excludeFilter;
     private OverwriteMode writableFile;
     private OverwriteConfirmation confirmToWrite;
     private bool preserveTimestamps;
     private bool restrictWrites;
     private ExtractionEvents tracker;
-    private ExtractOptions options;
+    private ZipNameTransform options;
 
     public ArchiveExtractor()
     {
@@ -53,9 +55,9 @@ internal sealed class ArchiveExtractor
     public void CreateArchive(string bundleFilePath, string sourceDirectory, bool recursive, string fileFilter,
         string directoryFilter)
     {
-        this.SetOptions(new ExtractOptions(true, sourceDirectory));
+        this.SetOptions(new ZipNameTransform(sourceDirectory));
         this.currentFilePath = sourceDirectory;
-        this.segmentWriter = new ArchiveWriter(File.Create(bundleFilePath));
+        this.segmentWriter = new ZipOutputStream(File.Create(bundleFilePath));
 
         try
         {
@@ -81,10 +83,10 @@ internal sealed class ArchiveExtractor
                         // case-sensitive string match.
                         if (e.getPath() != this.currentFilePath)
                         {
-                            string path = this.options.parseDirectory(e.getPath());
-                            ArchiveEntry fileInformation = new ArchiveEntry(path);
+                            string path = this.options.TransformDirectory(e.getPath());
+                            ZipEntry fileInformation = new ZipEntry(path);
 
-                            this.segmentWriter.AddSegment(fileInformation);
+                            this.segmentWriter.PutNextEntry(fileInformation);
                         }
                     }
                 });
@@ -124,24 +126,24 @@ internal sealed class ArchiveExtractor
         this.writableFile = overwriteMode;
         this.confirmToWrite = confirmToWrite;
         this.destinationDirectory = destinationDirectory;
-        this.restrictFilter = new PathFilter(fileFilter);
-        this.excludeFilter = new PathFilter(directoryFilter);
+        this.restrictFilter = new NameFilter(fileFilter);
+        this.excludeFilter = new NameFilter(directoryFilter);
 
-        this.segmentReader = new ArchiveReader(File.OpenRead(bundleFilePath));
+        this.segmentReader = new ZipInputStream(File.OpenRead(bundleFilePath));
 
         try
         {
             if (segmentListKey != null)
-                this.segmentReader.RestoreContents(this.segmentListKey);
+                this.segmentReader.Password = this.segmentListKey;
 
-            ArchiveEntry fileInformation;
+            ZipEntry fileInformation;
             // A null entry marks the end of the archive.
-            while ((fileInformation = this.segmentReader.RestoreSegmentList()) != null)
+            while ((fileInformation = this.segmentReader.GetNextEntry()) != null)
             {
                 // The directory filter sees only the folder part of the entry path. The file
                 // filter sees the full path. Both must allow the entry.
-                if (this.excludeFilter.AllowPath(Path.GetDirectoryName(fileInformation.getPath())) &&
-                    this.restrictFilter.AllowPath(fileInformation.getPath()))
+                if (this.excludeFilter.IsMatch(Path.GetDirectoryName(fileInformation.Name)) &&
+                    this.restrictFilter.IsMatch(fileInformation.Name))
                 {
                     this.exportFileInformation(fileInformation);
                 }
@@ -164,10 +166,10 @@ internal sealed class ArchiveExtractor
         if (this.tracker != null)
             this.tracker.RaiseEntryStarting(e.getPath());
 
-        string path = this.options.parse(e.getPath());
-        ArchiveEntry fileInformation = new ArchiveEntry(path);
+        string path = this.options.TransformFile(e.getPath());
+        ZipEntry fileInformation = new ZipEntry(path);
 
-        this.segmentWriter.AddSegment(fileInformation);
+        this.segmentWriter.PutNextEntry(fileInformation);
 
         this.ReadWriteFile(e.getPath());
     }
@@ -203,7 +205,7 @@ internal sealed class ArchiveExtractor
     /// Only Prompt mode consults the callback, and only when the target already exists. Never mode
     /// leaves an existing target alone. New files are always written.
     /// </summary>
-    private void openFile(ArchiveEntry writableElement, string writePath)
+    private void openFile(ZipEntry writableElement, string writePath)
     {
         bool isWritable = true;
 
@@ -222,7 +224,7 @@ internal sealed class ArchiveExtractor
         if (isWritable)
         {
             if (this.tracker != null)
-                this.tracker.RaiseEntryStarting(writableElement.getPath());
+                this.tracker.RaiseEntryStarting(writableElement.Name);
 
             FileStream writeStream = File.Create(writePath);
 
@@ -249,7 +251,7 @@ internal sealed class ArchiveExtractor
             // timestamp again.
             if (this.preserveTimestamps)
             {
-                File.SetLastWriteTime(writePath, writableElement.getLastWriteTime());
+                File.SetLastWriteTime(writePath, writableElement.DateTime);
             }
         }
 
@@ -285,9 +287,9 @@ internal sealed class ArchiveExtractor
     /// Entries with invalid characters, empty relative paths, or targets resolving outside the
     /// destination are skipped without an error.
     /// </summary>
-    private void exportFileInformation(ArchiveEntry fileInformation)
+    private void exportFileInformation(ZipEntry fileInformation)
     {
-        bool restorePath = this.isValidPath(fileInformation.getPath());
+        bool restorePath = this.isValidPath(fileInformation.Name);
 
         string destinationDirectory = null;
         string destinationPath = null;
@@ -299,15 +301,15 @@ internal sealed class ArchiveExtractor
 
             // The root is removed so absolute names land under the destination. For example,
             // "C:\a\b.txt" becomes "a\b.txt".
-            if (Path.IsPathRooted(fileInformation.getPath()))
+            if (Path.IsPathRooted(fileInformation.Name))
             {
-                formattedString = Path.GetPathRoot(fileInformation.getPath());
-                formattedString = fileInformation.getPath().Substring(formattedString.Length);
-                formattedRelativePath = Path.Combine(Path.GetDirectoryName(formattedString), Path.GetFileName(fileInformation.getPath()));
+                formattedString = Path.GetPathRoot(fileInformation.Name);
+                formattedString = fileInformation.Name.Substring(formattedString.Length);
+                formattedRelativePath = Path.Combine(Path.GetDirectoryName(formattedString), Path.GetFileName(fileInformation.Name));
             }
             else
             {
-                formattedRelativePath = fileInformation.getPath();
+                formattedRelativePath = fileInformation.Name;
             }
 
             destinationPath = Path.Combine(this.destinationDirectory ?? string.Empty, formattedRelativePath);
@@ -324,7 +326,7 @@ internal sealed class ArchiveExtractor
         {
             // A folder for a bare directory entry is created only when directory entries are
             // enabled.
-            if (!fileInformation.isDirectory() || this.GetReportEntries())
+            if (!fileInformation.IsDirectory || this.GetReportEntries())
             {
                 try
                 {
@@ -339,7 +341,7 @@ internal sealed class ArchiveExtractor
             }
         }
 
-        if (restorePath && fileInformation.isFile())
+        if (restorePath && fileInformation.IsFile)
         {
             this.openFile(fileInformation, destinationPath);
         }
@@ -347,7 +349,7 @@ internal sealed class ArchiveExtractor
         return;
     }
 
-    public ExtractOptions GetOptions()
+    public ZipNameTransform GetOptions()
     {
         return this.options;
     }
@@ -355,11 +357,11 @@ internal sealed class ArchiveExtractor
     /// <summary>
     /// Null is replaced by default options, so the field is never null after this call.
     /// </summary>
-    public void SetOptions(ExtractOptions writablePathProvider)
+    public void SetOptions(ZipNameTransform writablePathProvider)
     {
         if (writablePathProvider == null)
         {
-            this.options = new ExtractOptions();
+            this.options = new ZipNameTransform();
         }
         else
         {

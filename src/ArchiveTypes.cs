@@ -1,3 +1,5 @@
+using ICSharpCode.SharpZipLib.Zip;
+
 internal interface ICursor
 {
 	bool Advance();
@@ -70,11 +72,7 @@ internal interface IChecksum
 	void Update(byte[] buffer, int offset, int count);
 }
 
-internal sealed class ArchiveFile
-{
-}
-
-internal delegate void FileEntryCallback(ArchiveFile archive, ArchiveEntry entry, string name);
+internal delegate void FileEntryCallback(ZipFile archive, ZipEntry entry, string name);
 
 internal enum CompressionMethod
 {

@@ -1,4 +1,5 @@
 using System.IO;
+using ICSharpCode.SharpZipLib.Core;
 
 /// <summary>
 /// Walks a directory tree. Each directory is reported before its content and again, completed,
@@ -6,16 +7,16 @@ using System.IO;
 /// </summary>
 internal sealed class Unpacker
 {
-    private PathFilter fileFilter;
-    private PathFilter directoryFilter;
+    private NameFilter fileFilter;
+    private NameFilter directoryFilter;
 
     public event ExtractEventHandler FileFound;
     public event ItemEventHandler DirectoryFound;
 
     public Unpacker(string fileFilter, string directoryFilter)
     {
-        this.fileFilter = new PathFilter(fileFilter);
-        this.directoryFilter = new PathFilter(directoryFilter);
+        this.fileFilter = new NameFilter(fileFilter);
+        this.directoryFilter = new NameFilter(directoryFilter);
     }
 
     /// <summary>
@@ -27,7 +28,7 @@ internal sealed class Unpacker
         this.OnDirectoryFound(directory, false);
         foreach (string file in Directory.GetFiles(directory))
         {
-            if (this.FileFound != null && this.fileFilter.AllowPath(file))
+            if (this.FileFound != null && this.fileFilter.IsMatch(file))
             {
                 this.FileFound.Invoke(this, new EntryEventArgs(file));
             }
@@ -36,7 +37,7 @@ internal sealed class Unpacker
         {
             foreach (string subdirectory in Directory.GetDirectories(directory))
             {
-                if (this.directoryFilter.AllowPath(subdirectory))
+                if (this.directoryFilter.IsMatch(subdirectory))
                 {
                     this.Export(subdirectory, true);
                 }

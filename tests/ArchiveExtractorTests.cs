@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
-using ArchiveException = ICSharpCode.SharpZipLib.Zip.ZipException;
 
 public class ArchiveExtractorTests : IDisposable
 {
@@ -125,11 +124,11 @@ public class ArchiveExtractorTests : IDisposable
     }
 
     [Fact]
-    public void FileThatIsNotAZipRaisesArchiveException()
+    public void FileThatIsNotAZipRaisesZipException()
     {
         File.WriteAllText(this.zip, "NO_VALID_LICENSE");
 
-        Assert.Throws<ArchiveException>(() => new ArchiveExtractor().ExtractArchive(this.zip, this.target, null));
+        Assert.Throws<ZipException>(() => new ArchiveExtractor().ExtractArchive(this.zip, this.target, null));
     }
 
     [Fact]

@@ -30,7 +30,7 @@ namespace Dorvara.Plugins.Authorizer
 	using System.Threading;
 	using Dorvara.Licensing;
 	using Dorvara.Licensing.ClientDialog;
-	using ArchiveException = ICSharpCode.SharpZipLib.Zip.ZipException;
+	using ICSharpCode.SharpZipLib.Zip;
 
 	public static class Authorizer
 	{
@@ -436,7 +436,7 @@ namespace Dorvara.Plugins.Authorizer
 							var zip = new ArchiveExtractor();
 							zip.ExtractArchive(zipFileName, downloadDirectory, null);
 						}
-						catch (ArchiveException)
+						catch (ZipException)
 						{
 							var zipContents = File.ReadAllText(zipFileName);
 							if (zipContents.Length < 500)
