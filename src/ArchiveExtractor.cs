@@ -10,17 +10,17 @@ using ICSharpCode.SharpZipLib.Zip;
 internal sealed class ArchiveExtractor
 {
     private byte[] buffer;
-    private ZipOutputStream segmentWriter;
-    private ZipInputStream segmentReader;
-    private string segmentListKey;
+    private ZipOutputStream outputStream;
+    private ZipInputStream inputStream;
+    private string password;
     private string destinationDirectory;
-    private string currentFilePath;
-    private NameFilter restrictFilter;
-    private NameFilter excludeFilter;
-    private OverwriteMode writableFile;
+    private string sourceDirectory;
+    private NameFilter fileFilter;
+    private NameFilter directoryFilter;
+    private OverwriteMode overwriteMode;
     private OverwriteConfirmation confirmToWrite;
     private bool preserveTimestamps;
-    private bool restrictWrites;
+    private bool reportEntries;
     private ExtractionEvents tracker;
     private ZipNameTransform options;
 
@@ -40,12 +40,12 @@ internal sealed class ArchiveExtractor
     /// </summary>
     public bool GetReportEntries()
     {
-        return this.restrictWrites;
+        return this.reportEntries;
     }
 
-    public void SetReportEntries(bool limitWrites)
+    public void SetReportEntries(bool reportEntries)
     {
-        this.restrictWrites = limitWrites;
+        this.reportEntries = reportEntries;
     }
   
     /// <summary>
@@ -56,23 +56,23 @@ internal sealed class ArchiveExtractor
         string directoryFilter)
     {
         this.SetOptions(new ZipNameTransform(sourceDirectory));
-        this.currentFilePath = sourceDirectory;
-        this.segmentWriter = new ZipOutputStream(File.Create(bundleFilePath));
+        this.sourceDirectory = sourceDirectory;
+        this.outputStream = new ZipOutputStream(File.Create(bundleFilePath));
 
         try
         {
-            Unpacker restrictedStream = new Unpacker(fileFilter, directoryFilter);
-            restrictedStream.FileFound += new ExtractEventHandler(this.OnFileFound);
+            Unpacker scanner = new Unpacker(fileFilter, directoryFilter);
+            scanner.FileFound += new ExtractEventHandler(this.OnFileFound);
 
             // Directory entries are recorded only if they were enabled before this call. The
             // handler checks the flag again each time it fires.
             if (this.GetReportEntries())
             {
-                restrictedStream.DirectoryFound += new ItemEventHandler(delegate(object sender, ProgressEventArgs e)
+                scanner.DirectoryFound += new ItemEventHandler(delegate(object sender, ProgressEventArgs e)
                 {
                     // Only the not-yet-completed notification adds an entry, so each directory is
                     // recorded once.
-                    if (!e.IsCompleted() && this.restrictWrites)
+                    if (!e.IsCompleted() && this.reportEntries)
                     {
                         if (this.tracker != null)
                         {
@@ -81,23 +81,23 @@ internal sealed class ArchiveExtractor
 
                         // The source root itself gets no entry. The comparison is an exact,
                         // case-sensitive string match.
-                        if (e.getPath() != this.currentFilePath)
+                        if (e.getPath() != this.sourceDirectory)
                         {
                             string path = this.options.TransformDirectory(e.getPath());
                             ZipEntry fileInformation = new ZipEntry(path);
 
-                            this.segmentWriter.PutNextEntry(fileInformation);
+                            this.outputStream.PutNextEntry(fileInformation);
                         }
                     }
                 });
             }
 
-            restrictedStream.Export(sourceDirectory, recursive);
+            scanner.Export(sourceDirectory, recursive);
         }
         finally
         {
             // Runs even if the walk throws, so the archive is always closed.
-            this.segmentWriter.Close();
+            this.outputStream.Close();
         }
 
         return;
@@ -123,35 +123,35 @@ internal sealed class ArchiveExtractor
         {
             throw new ArgumentNullException(ResourceStrings.GetString(-1181007930));
         }
-        this.writableFile = overwriteMode;
+        this.overwriteMode = overwriteMode;
         this.confirmToWrite = confirmToWrite;
         this.destinationDirectory = destinationDirectory;
-        this.restrictFilter = new NameFilter(fileFilter);
-        this.excludeFilter = new NameFilter(directoryFilter);
+        this.fileFilter = new NameFilter(fileFilter);
+        this.directoryFilter = new NameFilter(directoryFilter);
 
-        this.segmentReader = new ZipInputStream(File.OpenRead(bundleFilePath));
+        this.inputStream = new ZipInputStream(File.OpenRead(bundleFilePath));
 
         try
         {
-            if (segmentListKey != null)
-                this.segmentReader.Password = this.segmentListKey;
+            if (this.password != null)
+                this.inputStream.Password = this.password;
 
             ZipEntry fileInformation;
             // A null entry marks the end of the archive.
-            while ((fileInformation = this.segmentReader.GetNextEntry()) != null)
+            while ((fileInformation = this.inputStream.GetNextEntry()) != null)
             {
                 // The directory filter sees only the folder part of the entry path. The file
                 // filter sees the full path. Both must allow the entry.
-                if (this.excludeFilter.IsMatch(Path.GetDirectoryName(fileInformation.Name)) &&
-                    this.restrictFilter.IsMatch(fileInformation.Name))
+                if (this.directoryFilter.IsMatch(Path.GetDirectoryName(fileInformation.Name)) &&
+                    this.fileFilter.IsMatch(fileInformation.Name))
                 {
-                    this.exportFileInformation(fileInformation);
+                    this.extractEntry(fileInformation);
                 }
             }
         }
         finally
         {
-            this.segmentReader.Close();
+            this.inputStream.Close();
         }
 
         return;
@@ -169,7 +169,7 @@ internal sealed class ArchiveExtractor
         string path = this.options.TransformFile(e.getPath());
         ZipEntry fileInformation = new ZipEntry(path);
 
-        this.segmentWriter.PutNextEntry(fileInformation);
+        this.outputStream.PutNextEntry(fileInformation);
 
         this.ReadWriteFile(e.getPath());
     }
@@ -192,7 +192,7 @@ internal sealed class ArchiveExtractor
             {
                 // The loop ends when Read returns 0. That last pass writes zero bytes.
                 bytesRead = readStream.Read(this.buffer, 0x000, this.buffer.Length);
-                this.segmentWriter.Write(this.buffer, 0x000, bytesRead);
+                this.outputStream.Write(this.buffer, 0x000, bytesRead);
             } while (bytesRead > 0);
         }
         finally
@@ -205,18 +205,18 @@ internal sealed class ArchiveExtractor
     /// Only Prompt mode consults the callback, and only when the target already exists. Never mode
     /// leaves an existing target alone. New files are always written.
     /// </summary>
-    private void openFile(ZipEntry writableElement, string writePath)
+    private void extractFileEntry(ZipEntry writableElement, string writePath)
     {
         bool isWritable = true;
 
-        if (this.writableFile == OverwriteMode.Prompt)
+        if (this.overwriteMode == OverwriteMode.Prompt)
         {
             if (this.confirmToWrite != null && File.Exists(writePath))
             {
                 isWritable = this.confirmToWrite.Invoke(writePath);
             }
         }
-        else if (this.writableFile == OverwriteMode.Never)
+        else if (this.overwriteMode == OverwriteMode.Never)
         {
             isWritable = !File.Exists(writePath);
         }
@@ -238,7 +238,7 @@ internal sealed class ArchiveExtractor
                 do
                 {
                     // Copies the reader's data for the current entry until it returns 0.
-                    bytesRead = this.segmentReader.Read(this.buffer, 0x000, this.buffer.Length);
+                    bytesRead = this.inputStream.Read(this.buffer, 0x000, this.buffer.Length);
                     writeStream.Write(this.buffer, 0x000, bytesRead);
                 } while (bytesRead > 0);
             }
@@ -287,7 +287,7 @@ internal sealed class ArchiveExtractor
     /// Entries with invalid characters, empty relative paths, or targets resolving outside the
     /// destination are skipped without an error.
     /// </summary>
-    private void exportFileInformation(ZipEntry fileInformation)
+    private void extractEntry(ZipEntry fileInformation)
     {
         bool restorePath = this.isValidPath(fileInformation.Name);
 
@@ -343,7 +343,7 @@ internal sealed class ArchiveExtractor
 
         if (restorePath && fileInformation.IsFile)
         {
-            this.openFile(fileInformation, destinationPath);
+            this.extractFileEntry(fileInformation, destinationPath);
         }
 
         return;
@@ -357,15 +357,15 @@ internal sealed class ArchiveExtractor
     /// <summary>
     /// Null is replaced by default options, so the field is never null after this call.
     /// </summary>
-    public void SetOptions(ZipNameTransform writablePathProvider)
+    public void SetOptions(ZipNameTransform options)
     {
-        if (writablePathProvider == null)
+        if (options == null)
         {
             this.options = new ZipNameTransform();
         }
         else
         {
-            this.options = writablePathProvider;
+            this.options = options;
         }
     }
 
