@@ -61,7 +61,7 @@ internal sealed class ArchiveExtractor
 
         try
         {
-            Unpacker scanner = new Unpacker(fileFilter, directoryFilter);
+            DirectoryScanner scanner = new DirectoryScanner(fileFilter, directoryFilter);
             scanner.FileFound += new ExtractEventHandler(this.OnFileFound);
 
             // Directory entries are recorded only if they were enabled before this call. The
@@ -92,7 +92,7 @@ internal sealed class ArchiveExtractor
                 });
             }
 
-            scanner.Export(sourceDirectory, recursive);
+            scanner.Scan(sourceDirectory, recursive);
         }
         finally
         {

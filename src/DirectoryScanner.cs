@@ -5,7 +5,7 @@ using ICSharpCode.SharpZipLib.Core;
 /// Walks a directory tree. Each directory is reported before its content and again, completed,
 /// after it; each file that the file filter allows is reported in between.
 /// </summary>
-internal sealed class Unpacker
+internal sealed class DirectoryScanner
 {
     private NameFilter fileFilter;
     private NameFilter directoryFilter;
@@ -13,7 +13,7 @@ internal sealed class Unpacker
     public event ExtractEventHandler FileFound;
     public event ItemEventHandler DirectoryFound;
 
-    public Unpacker(string fileFilter, string directoryFilter)
+    public DirectoryScanner(string fileFilter, string directoryFilter)
     {
         this.fileFilter = new NameFilter(fileFilter);
         this.directoryFilter = new NameFilter(directoryFilter);
@@ -23,7 +23,7 @@ internal sealed class Unpacker
     /// Subdirectories are entered only when recursive, and only those that the directory filter
     /// allows.
     /// </summary>
-    public void Export(string directory, bool recursive)
+    public void Scan(string directory, bool recursive)
     {
         this.OnDirectoryFound(directory, false);
         foreach (string file in Directory.GetFiles(directory))
@@ -39,7 +39,7 @@ internal sealed class Unpacker
             {
                 if (this.directoryFilter.IsMatch(subdirectory))
                 {
-                    this.Export(subdirectory, true);
+                    this.Scan(subdirectory, true);
                 }
             }
         }
