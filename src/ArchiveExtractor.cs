@@ -62,13 +62,13 @@ internal sealed class ArchiveExtractor
         try
         {
             DirectoryScanner scanner = new DirectoryScanner(fileFilter, directoryFilter);
-            scanner.FileFound += new ExtractEventHandler(this.OnFileFound);
+            scanner.FileFound += new EntryEventHandler(this.OnFileFound);
 
             // Directory entries are recorded only if they were enabled before this call. The
             // handler checks the flag again each time it fires.
             if (this.GetReportEntries())
             {
-                scanner.DirectoryFound += new ItemEventHandler(delegate(object sender, ProgressEventArgs e)
+                scanner.DirectoryFound += new ProgressEventHandler(delegate(object sender, ProgressEventArgs e)
                 {
                     // Only the not-yet-completed notification adds an entry, so each directory is
                     // recorded once.

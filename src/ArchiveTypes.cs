@@ -42,11 +42,11 @@ internal sealed class DeflateTables
 	public static readonly int FixedDistanceBits;
 }
 
-internal delegate void ItemEventHandler(object sender, ProgressEventArgs e);
+internal delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
 
-internal delegate void EntryEventHandler(object sender, ErrorEventArgs e);
+internal delegate void ErrorEventHandler(object sender, ErrorEventArgs e);
 
-internal delegate void ProgressEventHandler(object sender, ErrorEventArgs e);
+internal delegate void WarningEventHandler(object sender, ErrorEventArgs e);
 
 internal class HuffmanTables
 {
@@ -89,4 +89,4 @@ internal interface IStringCodec
 	string Decode(string value);
 }
 
-internal delegate void ExtractEventHandler(object sender, EntryEventArgs e);
+internal delegate void EntryEventHandler(object sender, EntryEventArgs e);

@@ -10,8 +10,8 @@ internal sealed class DirectoryScanner
     private NameFilter fileFilter;
     private NameFilter directoryFilter;
 
-    public event ExtractEventHandler FileFound;
-    public event ItemEventHandler DirectoryFound;
+    public event EntryEventHandler FileFound;
+    public event ProgressEventHandler DirectoryFound;
 
     public DirectoryScanner(string fileFilter, string directoryFilter)
     {

@@ -6,10 +6,10 @@ using System;
 /// </summary>
 internal sealed class ExtractionEvents
 {
-    public ItemEventHandler Progress;
-    public ExtractEventHandler EntryStarting;
-    public EntryEventHandler ErrorOccurred;
-    public ProgressEventHandler WarningOccurred;
+    public ProgressEventHandler Progress;
+    public EntryEventHandler EntryStarting;
+    public ErrorEventHandler ErrorOccurred;
+    public WarningEventHandler WarningOccurred;
     /// <summary>
     /// Passes the message and the causing exception to subscribers. The operation itself is not
     /// stopped.
