@@ -62,13 +62,13 @@ internal sealed class ArchiveExtractor
         try
         {
             DirectoryScanner scanner = new DirectoryScanner(fileFilter, directoryFilter);
-            scanner.FileFound += new EntryEventHandler(this.OnFileFound);
+            scanner.FileFound += this.OnFileFound;
 
             // Directory entries are recorded only if they were enabled before this call. The
             // handler checks the flag again each time it fires.
             if (this.GetReportEntries())
             {
-                scanner.DirectoryFound += new ProgressEventHandler(delegate(object sender, ProgressEventArgs e)
+                scanner.DirectoryFound += delegate(object sender, ProgressEventArgs e)
                 {
                     // Only the not-yet-completed notification adds an entry, so each directory is
                     // recorded once.
@@ -83,13 +83,10 @@ internal sealed class ArchiveExtractor
                         // case-sensitive string match.
                         if (e.getPath() != this.sourceDirectory)
                         {
-                            string path = this.options.TransformDirectory(e.getPath());
-                            ZipEntry fileInformation = new ZipEntry(path);
-
-                            this.outputStream.PutNextEntry(fileInformation);
+                            this.outputStream.PutNextEntry(new ZipEntry(this.options.TransformDirectory(e.getPath())));
                         }
                     }
-                });
+                };
             }
 
             scanner.Scan(sourceDirectory, recursive);
@@ -99,8 +96,6 @@ internal sealed class ArchiveExtractor
             // Runs even if the walk throws, so the archive is always closed.
             this.outputStream.Close();
         }
-
-        return;
     }
     public void CreateArchive(string bundleFilePath, string sourceDirectory, bool recursive, string fileFilter)
     {
@@ -153,8 +148,6 @@ internal sealed class ArchiveExtractor
         {
             this.inputStream.Close();
         }
-
-        return;
     }
 
     /// <summary>
@@ -166,10 +159,7 @@ internal sealed class ArchiveExtractor
         if (this.tracker != null)
             this.tracker.RaiseEntryStarting(e.getPath());
 
-        string path = this.options.TransformFile(e.getPath());
-        ZipEntry fileInformation = new ZipEntry(path);
-
-        this.outputStream.PutNextEntry(fileInformation);
+        this.outputStream.PutNextEntry(new ZipEntry(this.options.TransformFile(e.getPath())));
 
         this.ReadWriteFile(e.getPath());
     }
@@ -181,7 +171,7 @@ internal sealed class ArchiveExtractor
     {
         if (this.buffer == null)
         {
-            this.buffer = new byte[0x1000]; //4096
+            this.buffer = new byte[4096];
         }
 
         FileStream readStream = File.OpenRead(readLocationPath);
@@ -191,8 +181,8 @@ internal sealed class ArchiveExtractor
             do
             {
                 // The loop ends when Read returns 0. That last pass writes zero bytes.
-                bytesRead = readStream.Read(this.buffer, 0x000, this.buffer.Length);
-                this.outputStream.Write(this.buffer, 0x000, bytesRead);
+                bytesRead = readStream.Read(this.buffer, 0, this.buffer.Length);
+                this.outputStream.Write(this.buffer, 0, bytesRead);
             } while (bytesRead > 0);
         }
         finally
@@ -232,14 +222,14 @@ internal sealed class ArchiveExtractor
             {
                 if (this.buffer == null)
                 {
-                    this.buffer = new byte[0x0001000]; //4096
+                    this.buffer = new byte[4096];
                 }
                 int bytesRead;
                 do
                 {
                     // Copies the reader's data for the current entry until it returns 0.
-                    bytesRead = this.inputStream.Read(this.buffer, 0x000, this.buffer.Length);
-                    writeStream.Write(this.buffer, 0x000, bytesRead);
+                    bytesRead = this.inputStream.Read(this.buffer, 0, this.buffer.Length);
+                    writeStream.Write(this.buffer, 0, bytesRead);
                 } while (bytesRead > 0);
             }
             finally
@@ -345,8 +335,6 @@ internal sealed class ArchiveExtractor
         {
             this.extractFileEntry(fileInformation, destinationPath);
         }
-
-        return;
     }
 
     public ZipNameTransform GetOptions()
