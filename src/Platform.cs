@@ -85,47 +85,44 @@ internal static class Platform
                 }
 
                 // The runtime root is four directory levels above the assembly that defines int.
-                string text = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(int).Assembly.Location))));
-                if (string.IsNullOrEmpty(text))
+                string runtimeRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(int).Assembly.Location))));
+                if (string.IsNullOrEmpty(runtimeRoot))
                 {
                     result = ResourceStrings.GetString(-1181017927);
                     return result;
                 }
 
-                string path = ResourceStrings.GetString(-1181017980);
-                string binDirectory = Path.Combine(text, path);
-                string text2 = Path.Combine(binDirectory, ResourceStrings.GetString(-1181017970));
+                string binDirectory = Path.Combine(runtimeRoot, ResourceStrings.GetString(-1181017980));
+                string runtimeExecutable = Path.Combine(binDirectory, ResourceStrings.GetString(-1181017970));
 
-                string text3;
-                if (!File.Exists(text2) && !File.Exists(Path.Combine(binDirectory, ResourceStrings.GetString(-1181017743))))
+                if (!File.Exists(runtimeExecutable) && !File.Exists(Path.Combine(binDirectory, ResourceStrings.GetString(-1181017743))))
                 {
-                    text3 = ResourceStrings.GetString(-1181017748) + text2;
-                    result = text3;
+                    result = ResourceStrings.GetString(-1181017748) + runtimeExecutable;
                     return result;
                 }
                 
-                process.StartInfo.FileName = text2;
+                process.StartInfo.FileName = runtimeExecutable;
                 process.StartInfo.Arguments = processPath + ResourceStrings.GetString(-1181017773) + processArgs;
                 // Environment changes apply only without shell execute.
                 process.StartInfo.UseShellExecute = false;
-                string text4 = Platform.GetPlatform() == PlatformKind.MacOS
+                string libraryPathVariable = Platform.GetPlatform() == PlatformKind.MacOS
                     ? ResourceStrings.GetString(-1181017807)
                     : ResourceStrings.GetString(-1181017765);
-                string value = Path.Combine(text, ResourceStrings.GetString(-1181017815));
-                if (process.StartInfo.EnvironmentVariables.ContainsKey(text4))
+                string libraryDirectory = Path.Combine(runtimeRoot, ResourceStrings.GetString(-1181017815));
+                if (process.StartInfo.EnvironmentVariables.ContainsKey(libraryPathVariable))
                 {
                     // The directory is appended only if it is not already there, so repeated calls
                     // do not keep growing the variable.
-                    if (!process.StartInfo.EnvironmentVariables[text4].Contains(value))
+                    if (!process.StartInfo.EnvironmentVariables[libraryPathVariable].Contains(libraryDirectory))
                     {
-                        process.StartInfo.EnvironmentVariables[text4] = process.StartInfo.EnvironmentVariables[text4] +
+                        process.StartInfo.EnvironmentVariables[libraryPathVariable] = process.StartInfo.EnvironmentVariables[libraryPathVariable] +
                                                                         ResourceStrings.GetString(-1181017837) +
-                                                                        value;
+                                                                        libraryDirectory;
                     }
                 }
                 else
                 {
-                    process.StartInfo.EnvironmentVariables.Add(text4, value);
+                    process.StartInfo.EnvironmentVariables.Add(libraryPathVariable, libraryDirectory);
                 }
             }
             process.StartInfo.CreateNoWindow = true;
@@ -153,10 +150,10 @@ internal static class Platform
             {
                 process.WaitForExit();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 result = ResourceStrings.GetString(-1181017668) + process.StartInfo.FileName + ResourceStrings.GetString(-1181017657) +
-                         ex2.Message;
+                         ex.Message;
                 return result;
             }
             if (process.ExitCode != 0)
@@ -355,10 +352,8 @@ internal static class Platform
         return result;
     }
 
-    internal static string RunCommand(string activationExe, string arguments)
+    internal static string RunCommand(string processPath, string processArgs)
     {
-        string processPath = activationExe;
-        string processArgs = arguments;
         int exitCode;
         return Platform.RunCommandWithExitCode(processPath, processArgs, out exitCode);
     }
@@ -371,7 +366,7 @@ internal static class Platform
         processStartInfo.RedirectStandardOutput = true;
         processStartInfo.UseShellExecute = false;
         // The exit code stays int.MinValue if the process never starts or does not finish in time.
-        exitCode = -2147483648;
+        exitCode = int.MinValue;
         using (Process process = Process.Start(processStartInfo))
         {
             if (process == null)
@@ -398,9 +393,9 @@ internal static class Platform
         string result;
         try
         {
-            string text = ResourceStrings.GetString(-1181017120) + valueName + ResourceStrings.GetString(-1181017112);
-            int num = xml.IndexOf(text, StringComparison.Ordinal);
-            if (num < 0)
+            string token = ResourceStrings.GetString(-1181017120) + valueName + ResourceStrings.GetString(-1181017112);
+            int start = xml.IndexOf(token, StringComparison.Ordinal);
+            if (start < 0)
             {
                 result = null;
             }
@@ -409,26 +404,23 @@ internal static class Platform
                 // Skips the search token plus one more character. That character decides the form:
                 // if it is '<', the value runs to the next '>' with quotes trimmed; otherwise it
                 // runs to the next '"'.
-                num += text.Length + 1;
-                if (xml[num - 1] == '<')
+                start += token.Length + 1;
+                if (xml[start - 1] == '<')
                 {
-                    int num2 = xml.IndexOf('>', num);
-                    if (num2 <= num)
+                    int end = xml.IndexOf('>', start);
+                    if (end <= start)
                     {
                         result = null;
                     }
                     else
                     {
-                        result = xml.Substring(num, num2 - num).Trim().Trim(new char[]
-                        {
-                            '"'
-                        });
+                        result = xml.Substring(start, end - start).Trim().Trim('"');
                     }
                 }
                 else
                 {
-                    int num3 = xml.IndexOf('"', num);
-                    result = ((num3 > num) ? xml.Substring(num, num3 - num) : null);
+                    int end = xml.IndexOf('"', start);
+                    result = ((end > start) ? xml.Substring(start, end - start) : null);
                 }
             }
         }
