@@ -1,8 +1,6 @@
-using Dorvara.Licensing.ClientDialog;
-
 namespace Dorvara.Licensing.ClientDialog
 {
-	public delegate bool ShowDialog(ref Parameters paramters);
+	public delegate bool ShowDialog(ref Parameters parameters);
 
 	public delegate void ShowMessageBox(string message, string title);
 
