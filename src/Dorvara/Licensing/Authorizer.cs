@@ -383,10 +383,7 @@ namespace Dorvara.Plugins.Authorizer
 				return TryDeleteFile(localInstallerApp);
 			}
 
-			const string uninstaller = executable;
-			var commandLine = String.Format("/S");
-
-			var resultString = Platform.RunProcess(uninstaller, commandLine, true, true);
+			var resultString = Platform.RunProcess(executable, "/S", true, true);
 			if (resultString == null)
 				return TryDeleteFile(localInstallerApp);
 
@@ -507,9 +504,8 @@ namespace Dorvara.Plugins.Authorizer
 
 			try
 			{
-				var path = logFilePath;
 				var line = string.Format(ResourceStrings.GetString(-1181019295), Process.GetCurrentProcess().Id, DateTime.Now, ResourceStrings.GetString(-1181017177), string.Format(format, args)) + Environment.NewLine;
-				File.AppendAllText(path, line);
+				File.AppendAllText(logFilePath, line);
 			}
 			catch
 			{
